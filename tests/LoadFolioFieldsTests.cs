@@ -25,20 +25,25 @@ public class LoadFolioFieldsTests
         return Path.Combine(folder, "drawing.txt");
     }
 
-    private static string Run(params string[] drawings)
+    private static string CaptureConsole(Action action)
     {
         TextWriter stdout = Console.Out;
         StringWriter output = new StringWriter();
         Console.SetOut(output);
         try
         {
-            AutoCADStub.Program.Main(new[] { typeof(MIRINIAAutoCADPlugin).Assembly.Location }.Concat(drawings).ToArray());
+            action();
         }
         finally
         {
             Console.SetOut(stdout);
         }
         return output.ToString();
+    }
+
+    private static string Run(params string[] drawings)
+    {
+        return CaptureConsole(() => AutoCADStub.Program.Main(new[] { typeof(MIRINIAAutoCADPlugin).Assembly.Location }.Concat(drawings).ToArray()));
     }
 
     private static int Commands(string output)
@@ -80,12 +85,7 @@ public class LoadFolioFieldsTests
     public void TraceWritesToTheActiveDocumentsCommandLine()
     {
         Run(Drawing(null, ""));
-        TextWriter stdout = Console.Out;
-        StringWriter output = new StringWriter();
-        Console.SetOut(output);
-        MIRINIAAutoCADPlugin.Trace("traced");
-        Console.SetOut(stdout);
 
-        Assert.Equal("\ntraced", output.ToString());
+        Assert.Equal("\ntraced", CaptureConsole(() => MIRINIAAutoCADPlugin.Trace("traced")));
     }
 }
