@@ -25,34 +25,36 @@ namespace autocaddocprops
             // Kept in a field because UpdateBlockTableRecord reads it for each attribute.
             fd = new FieldData(doc);
 
-            // Commit always runs, even when nothing matched, so every early exit after this point
-            // still closes the transaction.
-            Transaction tx = db.TransactionManager.StartTransaction();
-            BlockTable bt = (BlockTable)tx.GetObject(db.BlockTableId, OpenMode.ForWrite);
-            // Nothing is written unless the data file gave at least one field and one block name.
-            if (bt != null && fd.FieldsFound())
+            // Disposing the transaction ends it on every path; it is committed only when no
+            // exception came first, and otherwise aborted.
+            using (Transaction tx = db.TransactionManager.StartTransaction())
             {
-                // open interesting blocks for writing
-                ArrayList availableblocks = fd.GetAvailableBlocks();
-                ArrayList btrlist = new ArrayList();
-                foreach (ObjectId id in bt)
+                BlockTable bt = (BlockTable)tx.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                // Nothing is written unless the data file gave at least one field and one block name.
+                if (bt != null && fd.FieldsFound())
                 {
-                    BlockTableRecord btr = (BlockTableRecord)tx.GetObject(id, OpenMode.ForWrite);
-                    // Block names are compared exactly as written in the data file, with case
-                    // mattering, unlike field names.
-                    if (availableblocks.Contains(btr.Name))
+                    // open interesting blocks for writing
+                    ArrayList availableblocks = fd.GetAvailableBlocks();
+                    ArrayList btrlist = new ArrayList();
+                    foreach (ObjectId id in bt)
                     {
-                        btrlist.Add(btr);
+                        BlockTableRecord btr = (BlockTableRecord)tx.GetObject(id, OpenMode.ForWrite);
+                        // Block names are compared exactly as written in the data file, with case
+                        // mattering, unlike field names.
+                        if (availableblocks.Contains(btr.Name))
+                        {
+                            btrlist.Add(btr);
+                        }
+                    }
+                    foreach (BlockTableRecord btr in btrlist)
+                    {
+                        // Matching records are gathered first and updated afterwards, instead of being
+                        // updated while the block table is still being walked.
+                        UpdateBlockTableRecord(tx, btr);
                     }
                 }
-                foreach (BlockTableRecord btr in btrlist)
-                {
-                    // Matching records are gathered first and updated afterwards, instead of being
-                    // updated while the block table is still being walked.
-                    UpdateBlockTableRecord(tx, btr);
-                }
+                tx.Commit();
             }
-            tx.Commit();
         }
         private void UpdateBlockTableRecord(Transaction tx, BlockTableRecord btr)
         {

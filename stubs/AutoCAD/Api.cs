@@ -183,7 +183,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class Transaction
+    public class Transaction : IDisposable
     {
         private readonly List<DBObject> opened = new List<DBObject>();
 
@@ -197,6 +197,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Commit()
         {
             opened.ForEach(o => o.openForWrite = false);
+        }
+        // Ending the transaction closes what it opened too; with changes made in place, an abort
+        // has nothing to undo.
+        public void Dispose()
+        {
+            Commit();
         }
     }
 
