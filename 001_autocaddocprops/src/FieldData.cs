@@ -58,10 +58,10 @@ namespace autocaddocprops
                 XPathNodeIterator iterator = navi.Select(expr);
                 while (iterator.MoveNext())
                 {
-                    string foo = iterator.Current.Value;
-                    if (foo != null && foo.Length > 0)
+                    string blockname = iterator.Current.Value;
+                    if (blockname != null && blockname.Length > 0)
                     {
-                        availableblocks.Add(foo);
+                        availableblocks.Add(blockname);
                     }
                 }
 
@@ -93,19 +93,19 @@ namespace autocaddocprops
                 int i = 0;
                 while (iterator.MoveNext())
                 {
-                    XPathNavigator foo = iterator.Current;
+                    XPathNavigator entry = iterator.Current;
                     // Only the direct children of an entry become fields; an entry without
                     // children still takes up an index.
-                    if (foo.MoveToFirstChild())
+                    if (entry.MoveToFirstChild())
                     {
-                        string fieldname = foo.GetAttribute("name", "");
-                        string fieldvalue = foo.Value;
+                        string fieldname = entry.GetAttribute("name", "");
+                        string fieldvalue = entry.Value;
                         AddToFields(fields, fieldname, fieldvalue, i);
 
-                        while (foo.MoveToNext())
+                        while (entry.MoveToNext())
                         {
-                            fieldname = foo.GetAttribute("name", "");
-                            fieldvalue = foo.Value;
+                            fieldname = entry.GetAttribute("name", "");
+                            fieldvalue = entry.Value;
                             AddToFields(fields, fieldname, fieldvalue, i);
                         }
                     }
