@@ -62,10 +62,10 @@ namespace autocaddocprops
             // visited.
             foreach (ObjectId myblockrefid in btr.GetBlockReferenceIds(false, false))
             {
-                Autodesk.AutoCAD.DatabaseServices.BlockReference br = (Autodesk.AutoCAD.DatabaseServices.BlockReference)tx.GetObject(myblockrefid, OpenMode.ForWrite);
-                foreach (ObjectId myattranameid in br.AttributeCollection)
+                BlockReference br = (BlockReference)tx.GetObject(myblockrefid, OpenMode.ForWrite);
+                foreach (ObjectId myattribrefid in br.AttributeCollection)
                 {
-                    AttributeReference attribRef = (AttributeReference)tx.GetObject(myattranameid, OpenMode.ForRead);
+                    AttributeReference attribRef = (AttributeReference)tx.GetObject(myattribrefid, OpenMode.ForRead);
                     if (attribRef != null)
                     {
                         string myheader = attribRef.Tag;
