@@ -50,7 +50,7 @@ namespace autocaddocprops
             {
                 XPathNavigator navi = xpdoc.CreateNavigator();
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(navi.NameTable);
-                nsmgr.AddNamespace(FieldData.NS_PREFIX, FieldData.NS_URI);
+                nsmgr.AddNamespace(NS_PREFIX, NS_URI);
 
                 // get guys we can do an autofill for
                 XPathExpression expr = navi.Compile("//mirinia:availableblocks/mirinia:block");
